@@ -73,6 +73,9 @@ public static class AppLanguageService
         ["plan.default_summary"] = new() { [English] = "Traffic amount, duration and set price", [Russian] = "Объем трафика, срок действия и заданная цена", [Ukrainian] = "Обсяг трафіку, строк дії та задана ціна" },
             ["plan.summary_format"] = new() { [English] = "{0}. {1} per month", [Russian] = "{0}. {1} в месяц", [Ukrainian] = "{0}. {1} на місяць" },
         ["common.error"] = new() { [English] = "Error", [Russian] = "Ошибка", [Ukrainian] = "Помилка" },
+        ["account.key"] = new() { [English] = "Account key", [Russian] = "Ключ аккаунта", [Ukrainian] = "Ключ акаунта" },
+        ["account.sign_in"] = new() { [English] = "Sign in", [Russian] = "Войти", [Ukrainian] = "Увійти" },
+        ["split_tunneling.open"] = new() { [English] = "Split tunneling", [Russian] = "Раздельное туннелирование", [Ukrainian] = "Роздільне тунелювання" },
     };
 
     /// <summary>
@@ -170,6 +173,7 @@ public static class AppLanguageService
 
     public static void ApplyTo(DependencyObject root)
     {
+        ApplyIterative(root);
     }
 
     /// <summary>
