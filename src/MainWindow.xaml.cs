@@ -1,17 +1,28 @@
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
 using System.Windows;
 using JallaRen.Windows.Services;
+using Microsoft.Win32;
 
 namespace JallaRen.Windows;
 
 /// <summary>
-/// Signs in, opens the split-tunneling editor and lives in the tray while minimised.
+/// Signs in, opens the split-tunneling editor, turns protection on and off and lives in the tray
+/// while minimised. Protection runs WireGuard for Windows' tunnel service, so it needs Windows with
+/// WireGuard installed and administrator rights.
 /// </summary>
 public partial class MainWindow : Window
 {
     private readonly JalvizoApiClient apiClient;
     private readonly string deviceId;
     private readonly System.Windows.Forms.NotifyIcon trayIcon;
+    private readonly WindowsNetworkConsistencyService network = new();
+    // The direct routes added at the last connect, with the gateway they went through, so that
+    // disconnect deletes exactly those.
+    private readonly List<(string Cidr, int InterfaceIndex, string Gateway)> directRoutes = new();
     private string? accountKey;
     private string? token;
     private bool premium;
@@ -40,6 +51,7 @@ public partial class MainWindow : Window
         Loaded += async (_, _) =>
         {
             AppLanguageService.ApplyTo(this);
+            EnableButton.IsEnabled = File.Exists(AppDataPath("imported.conf.dpapi"));
             await SignInWithSavedKeyAsync();
         };
     }
@@ -138,5 +150,114 @@ public partial class MainWindow : Window
     private void SplitTunnelingButton_Click(object sender, RoutedEventArgs e)
     {
         new SplitTunnelingWindow(apiClient, token ?? "", deviceId, accountKey ?? "", premium, planTitle ?? "") { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>
+    /// The picked WireGuard config is kept machine-scope protected, because the tunnel service that
+    /// reads it runs as LocalSystem.
+    /// </summary>
+    private async void ImportEnableButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Filter = "WireGuard (*.conf)|*.conf", Multiselect = false };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var configText = File.ReadAllText(dialog.FileName);
+            File.WriteAllBytes(AppDataPath("imported.conf.dpapi"),
+                WindowsDataProtector.ProtectForLocalMachine(Encoding.UTF8.GetBytes(configText), AppSettings.TunnelName));
+            EnableButton.IsEnabled = true;
+            await ConnectAsync(configText);
+        }
+        catch (Exception ex)
+        {
+            ShowAppError(ex.Message);
+        }
+    }
+
+    private async void EnableButton_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var protectedConfig = File.ReadAllBytes(AppDataPath("imported.conf.dpapi"));
+            await ConnectAsync(Encoding.UTF8.GetString(WindowsDataProtector.UnprotectForLocalMachine(protectedConfig)));
+        }
+        catch (Exception ex)
+        {
+            ShowAppError(ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Routing uses the cached PREMIUM policy when the editor last saw one, else the built-in
+    /// system list. A policy that can't be applied safely falls back to the full tunnel.
+    /// </summary>
+    private async Task ConnectAsync(string importedConfig)
+    {
+        var cached = new SplitTunnelPolicyStore(accountKey ?? "", deviceId).Load();
+        var policy = cached is { Editable: true, RulesVisible: true } ? cached : SystemSplitTunnelPolicy.LoadHidden();
+        var config = SplitTunnelConfigTransformer.EnsureFullTunnel(importedConfig, AllowLocalNetworkCheckBox.IsChecked == true);
+        var warning = string.Empty;
+        SplitTunnelConfigTransformer.Result result;
+        try
+        {
+            result = await SplitTunnelConfigTransformer.ApplyAsync(config, policy);
+        }
+        catch (InvalidOperationException ex)
+        {
+            warning = ex.Message;
+            result = new SplitTunnelConfigTransformer.Result(config, 0, 0, 0, Array.Empty<string>(), false);
+        }
+
+        await network.EnableIpv6LeakProtectionAsync();
+        var tunnelPath = AppDataPath(AppSettings.TunnelName + ".conf.dpapi");
+        File.WriteAllBytes(tunnelPath, WindowsDataProtector.ProtectForLocalMachine(Encoding.UTF8.GetBytes(result.ConfigText), AppSettings.TunnelName));
+        var exitCode = await Task.Run(() => WindowsNetworkConsistencyService.RunHidden("wireguard.exe", "/installtunnelservice", tunnelPath));
+        if (exitCode != 0)
+            throw new InvalidOperationException(AppLanguageService.T("error.generic") + " (wireguard.exe: " + exitCode + ")");
+
+        if (result.UsesWindowsDirectRoutes && SplitTunnelConfigTransformer.HasFullIpv4Tunnel(result.ConfigText))
+            await Task.Run(() => AddDirectRoutes(result.DirectBypassRoutes));
+        await network.FlushDnsCacheAsync();
+        StatusText.Text = AppLanguageService.Translate("Подключено: " + AppSettings.TunnelName) +
+                          (warning.Length > 0 ? Environment.NewLine + warning : string.Empty);
+    }
+
+    private async void DisableButton_Click(object sender, RoutedEventArgs e)
+    {
+        await Task.Run(() =>
+        {
+            WindowsNetworkConsistencyService.RunHidden("wireguard.exe", "/uninstalltunnelservice", AppSettings.TunnelName);
+            foreach (var route in directRoutes)
+                WindowsNetworkConsistencyService.RunHidden("netsh.exe", "interface", "ipv4", "delete", "route", route.Cidr, route.InterfaceIndex.ToString(), route.Gateway);
+            directRoutes.Clear();
+        });
+        await network.DisableIpv6LeakProtectionAsync();
+        await network.FlushDnsCacheAsync();
+        StatusText.Text = string.Empty;
+    }
+
+    /// <summary>
+    /// Direct routes go through the physical IPv4 default gateway: an interface that is up, not
+    /// loopback or a tunnel, with an IPv4 gateway other than 0.0.0.0.
+    /// </summary>
+    private void AddDirectRoutes(IReadOnlyList<string> cidrs)
+    {
+        foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            if (adapter.OperationalStatus != OperationalStatus.Up ||
+                adapter.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
+            var properties = adapter.GetIPProperties();
+            var gateway = properties.GatewayAddresses.Select(item => item.Address)
+                .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork && !address.Equals(IPAddress.Any));
+            if (gateway is null) continue;
+
+            var index = properties.GetIPv4Properties().Index;
+            foreach (var cidr in cidrs)
+            {
+                WindowsNetworkConsistencyService.RunHidden("netsh.exe", "interface", "ipv4", "add", "route", cidr, index.ToString(), gateway.ToString(), "store=active");
+                directRoutes.Add((cidr, index, gateway.ToString()));
+            }
+            return;
+        }
     }
 }

@@ -76,6 +76,7 @@ public static class AppLanguageService
         ["account.key"] = new() { [English] = "Account key", [Russian] = "Ключ аккаунта", [Ukrainian] = "Ключ акаунта" },
         ["account.sign_in"] = new() { [English] = "Sign in", [Russian] = "Войти", [Ukrainian] = "Увійти" },
         ["split_tunneling.open"] = new() { [English] = "Split tunneling", [Russian] = "Раздельное туннелирование", [Ukrainian] = "Роздільне тунелювання" },
+        ["connection.allow_local_network"] = new() { [English] = "Allow local network access", [Russian] = "Разрешить доступ к локальной сети", [Ukrainian] = "Дозволити доступ до локальної мережі" },
     };
 
     /// <summary>

@@ -318,7 +318,7 @@ public sealed class WindowsNetworkConsistencyService
     /// Returns the exit code. It returns -2 if the tool runs past 12 seconds and is killed, and -1
     /// if starting or waiting throws. It never throws itself.
     /// </summary>
-    static int RunHidden(string fileName, params string[] arguments)
+    internal static int RunHidden(string fileName, params string[] arguments)
     {
         try
         {

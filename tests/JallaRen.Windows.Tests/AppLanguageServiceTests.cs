@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using JallaRen.Windows.Services;
 
 namespace JallaRen.Windows.Tests;
@@ -29,6 +30,27 @@ public class AppLanguageServiceTests
 
         AppLanguageService.SetLanguage("ru");
         Assert.Equal("Раздельное туннелирование", AppLanguageService.Translate("Split tunneling"));
+    }
+
+    [Fact]
+    public void EveryMainWindowTextIsTranslated()
+    {
+        var texts = XDocument.Load(TestSetup.RepositoryPath("src/MainWindow.xaml")).Descendants()
+            .SelectMany(element => element.Attributes())
+            .Where(attribute => attribute.Name.LocalName is "Text" or "Content" && !attribute.Value.StartsWith('{'))
+            .Select(attribute => attribute.Value).ToList();
+        Assert.NotEmpty(texts);
+
+        AppLanguageService.SetLanguage("en");
+        var english = texts.Select(AppLanguageService.Translate).ToList();
+        AppLanguageService.SetLanguage("de");
+        var german = texts.Select(AppLanguageService.Translate).ToList();
+        // Russian source, English from Texts, German from Stage5: all three differ.
+        Assert.All(texts.Zip(english, german), shown =>
+        {
+            Assert.NotEqual(shown.First, shown.Second);
+            Assert.NotEqual(shown.Second, shown.Third);
+        });
     }
 
     [Fact]

@@ -8,7 +8,7 @@ public class NetworkConsistencyTests
     public async Task LeakProtectionAndDnsFlushRunTheWindowsTools()
     {
         var log = Path.GetTempFileName();
-        var tools = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/bin"));
+        var tools = TestSetup.RepositoryPath("stubs/bin");
         Environment.SetEnvironmentVariable("JALLAREN_TOOL_LOG", log);
         Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var network = new WindowsNetworkConsistencyService();

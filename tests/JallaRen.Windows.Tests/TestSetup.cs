@@ -17,4 +17,10 @@ internal static class TestSetup
         var folder = Directory.CreateTempSubdirectory("jallaren-tests-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
     }
+
+    /// <summary>
+    /// A file of this repository, found from the test build's output folder.
+    /// </summary>
+    internal static string RepositoryPath(string relativePath) =>
+        Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", relativePath));
 }
