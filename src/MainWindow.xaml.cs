@@ -248,14 +248,14 @@ public partial class MainWindow : Window
                 adapter.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
             var properties = adapter.GetIPProperties();
             var gateway = properties.GatewayAddresses.Select(item => item.Address)
-                .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork && !address.Equals(IPAddress.Any));
+                .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork && !address.Equals(IPAddress.Any))?.ToString();
             if (gateway is null) continue;
 
             var index = properties.GetIPv4Properties().Index;
             foreach (var cidr in cidrs)
             {
-                WindowsNetworkConsistencyService.RunHidden("netsh.exe", "interface", "ipv4", "add", "route", cidr, index.ToString(), gateway.ToString(), "store=active");
-                directRoutes.Add((cidr, index, gateway.ToString()));
+                WindowsNetworkConsistencyService.RunHidden("netsh.exe", "interface", "ipv4", "add", "route", cidr, index.ToString(), gateway, "store=active");
+                directRoutes.Add((cidr, index, gateway));
             }
             return;
         }

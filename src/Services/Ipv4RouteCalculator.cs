@@ -62,7 +62,7 @@ public static class Ipv4RouteCalculator
         if (prefixText.Length > 2 || !byte.TryParse(prefixText, NumberStyles.None, CultureInfo.InvariantCulture, out var prefix) || prefix > 32)
             throw new FormatException("Invalid IPv4 network: " + text);
         var size = 1UL << (32 - prefix);
-        var start = ParseIpv4(value[..slash]) & ~(size - 1) & MaxAddress;
+        var start = ParseIpv4(value[..slash]) & ~(size - 1);
         return new Range(start, start + size - 1);
     }
 
