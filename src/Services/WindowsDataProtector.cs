@@ -63,6 +63,9 @@ internal static class WindowsDataProtector
     private static byte[] Protect(byte[] plainBytes, byte[] entropy, string description, int flags)
     {
         var inBlob = CreateBlob(plainBytes);
+        // DPAPI rejects a null data pointer even with zero length, so empty input gets a one-byte
+        // buffer that cbData 0 leaves unread. FreeBlob releases it.
+        if (inBlob.pbData == IntPtr.Zero) inBlob.pbData = Marshal.AllocHGlobal(1);
         var entropyBlob = CreateBlob(entropy);
 
         try
@@ -156,7 +159,8 @@ internal static class WindowsDataProtector
     private static DataBlob CreateBlob(byte[] bytes)
     {
         // Empty input becomes a null pointer with zero length, so nothing is allocated and
-        // FreeBlob skips it. Empty entropy therefore means no entropy.
+        // FreeBlob skips it. Empty entropy therefore means no entropy; Protect gives empty data a
+        // buffer of its own.
         if (bytes.Length == 0)
         {
             return new DataBlob { cbData = 0, pbData = IntPtr.Zero };
