@@ -539,8 +539,10 @@ public partial class SplitTunnelingWindow : Window
             SetBusy(true, L("Saving settings...", "Сохранение настроек...", "Збереження налаштувань..."));
             var saved = await apiClient.SaveSplitTunnelingAsync(token, deviceId, desired);
             // The server reply replaces the local state and the cache, so the editor shows what
-            // the server kept.
+            // the server kept, after the same legacy handling and normalization as a load.
             response = saved;
+            ApplyLegacyPremiumCompatibility(response);
+            NormalizeVisibility(response);
             policyStore.Save(response);
             RenderPolicy();
             SetBusy(false, L("Settings saved. Reconnect VPN to apply them.",
