@@ -137,12 +137,14 @@ public static class AppLanguageService
         }
 
         // Also reached when the key is in Texts but no earlier step matched. The repeated
-        // current-language check then simply fails again.
+        // current-language and Stage5 English checks then simply fail again.
         if (Stage2Texts.TryGetValue(key, out var stageFallback))
         {
             if (stageFallback.TryGetValue(CurrentLanguage, out var stageValue)) return stageValue;
-            if (stageFallback.TryGetValue(English, out var stageEn)) return stageEn;
         }
+        if (Stage5Texts.TryGetValue(key, out var stage5last) && stage5last.TryGetValue(English, out var stage5lastEn))
+            return stage5lastEn;
+        if (stageFallback != null && stageFallback.TryGetValue(English, out var stageEn)) return stageEn;
 
         return key;
     }

@@ -13,7 +13,10 @@ public sealed class SingleInstanceService : IDisposable
     /// gets its own single instance.
     /// </summary>
     private const string MutexName = @"Local\JallaRen.Windows.SingleInstance";
-    private const string PipeName = "JallaRen.Windows.SingleInstance.Pipe";
+    /// <summary>
+    /// Pipe names are machine-wide, so the session id keeps the pipe in the mutex's scope.
+    /// </summary>
+    private static readonly string PipeName = "JallaRen.Windows.SingleInstance.Pipe." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
 
     private Mutex? mutex;
     private CancellationTokenSource? listenerCancellation;

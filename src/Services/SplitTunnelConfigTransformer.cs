@@ -387,11 +387,11 @@ public static class SplitTunnelConfigTransformer
             if (trimmed.StartsWith('[') && trimmed.EndsWith(']'))
                 inPeer = string.Equals(trimmed, "[Peer]", StringComparison.OrdinalIgnoreCase);
 
-            // Only the first AllowedIPs line of the peer is replaced; later AllowedIPs lines in it
-            // stay as they were.
-            if (inPeer && !changed && Regex.IsMatch(trimmed, "^AllowedIPs\\s*=", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            // The first AllowedIPs line of the peer is replaced. WireGuard adds up every
+            // AllowedIPs line, so later ones in it are dropped.
+            if (inPeer && Regex.IsMatch(trimmed, "^AllowedIPs\\s*=", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             {
-                updated.Add("AllowedIPs = " + allowed);
+                if (!changed) updated.Add("AllowedIPs = " + allowed);
                 changed = true;
             }
             else updated.Add(rawLine);

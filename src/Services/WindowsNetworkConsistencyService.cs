@@ -100,15 +100,15 @@ public sealed class WindowsNetworkConsistencyService
                 try
                 {
                     RemoveIpv6BlockRule();
-                    // Puts the default precedence of 35 back. This runs only if removing the rule
-                    // did not throw, because both calls share one try block.
-                    RunHidden("netsh.exe", "interface", "ipv6", "set", "prefixpolicy", "::ffff:0:0/96", "35", "4");
                 }
                 catch (Exception exception)
                 {
                     WriteDiagnostic("disable", exception);
                     // Never throw — the app must not tear on best-effort cleanup.
                 }
+                // Puts the default precedence of 35 back, even when removing the rule threw.
+                // RunHidden never throws.
+                RunHidden("netsh.exe", "interface", "ipv6", "set", "prefixpolicy", "::ffff:0:0/96", "35", "4");
             });
         }
         finally
