@@ -436,17 +436,16 @@ public partial class SplitTunnelingWindow : Window
                     response.MaxRules));
             }
             foreach (var rule in added) ruleItems.Add(new RuleEditorItem(rule.Type, rule.Value, true));
-            var added_count = added.Count;
             // The text box is cleared even when every rule was a duplicate.
             BulkRulesTextBox.Clear();
             rulesView.Refresh();
             UpdateRuleSummary();
-            StatusText.Text = added_count > 0
+            StatusText.Text = added.Count > 0
                 ? string.Format(CultureInfo.CurrentCulture,
                     L("Added rules: {0}. Click Save to apply them.",
                         "Добавлено правил: {0}. Нажмите «Сохранить», чтобы применить их.",
                         "Додано правил: {0}. Натисніть «Зберегти», щоб застосувати їх."),
-                    added_count)
+                    added.Count)
                 : L("These rules are already in the list.", "Эти правила уже есть в списке.", "Ці правила вже є у списку.");
         }
         catch (Exception ex)
